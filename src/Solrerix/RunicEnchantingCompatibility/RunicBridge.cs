@@ -4,8 +4,6 @@ using System.Linq;
 using System.Reflection;
 using BepInEx.Configuration;
 using UnityEngine;
-using PrivateArea = global::PrivateArea;
-using ZPackage = global::ZPackage;
 
 namespace Solrerix.RunicEnchantingCompatibility;
 internal sealed class RunicBridge
