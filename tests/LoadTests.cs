@@ -19,7 +19,7 @@ namespace Tests {
             Assert.Contains("[Warning:Cooking Compatibility] Unsupported optional binary: blacks7ar.OdinsHares. Its integrations will be skipped.", log.ToString());
             Assert.Contains("Cooking Compatibility 0.1.13 loaded. Waiting for scene and server settings.", log.ToString());
 
-            var game = new GameObject("Game").AddComponent<Game>();
+            var game = Make("_Game").AddComponent<Game>();
             Player.m_localPlayer = null;
             game.UpdateRespawn(0);
             Assert.False(Player.m_localPlayer);
