@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using BepInEx;
 using CookingCompatibility;
 using UnityEngine;
@@ -48,6 +49,21 @@ namespace Tests {
             item.m_itemData.m_dropPrefab = item.gameObject;
             ObjectDB.instance.m_items.Add(item.gameObject);
             return item;
+        }
+
+        protected static void Support(Plugin plugin, params string[] ids) {
+            var supported = (HashSet<string>)typeof(Plugin).GetField("supported", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(plugin);
+            supported.UnionWith(ids);
+        }
+
+        /// <summary>Starts a server scene holding these prefabs and waits until setup is done; returns the fingerprint.</summary>
+        protected string ServerScene(params GameObject[] prefabs) {
+            if (!ZNet.instance) Make("_NetworkMain").AddComponent<ZNet>().Listen("127.0.0.1", FreePort());
+            int start = log.ToString().Length;
+            Make("_ZNetScene").AddComponent<ZNetScene>().m_prefabs.AddRange(prefabs);
+            Until(() => log.ToString().Substring(start).Contains("; fingerprint "));
+            string text = log.ToString();
+            return text.Substring(text.IndexOf("; fingerprint ", start) + 14, 64);
         }
 
         protected static int FreePort() {
