@@ -98,6 +98,8 @@ public class Inventory {
 
     public Inventory(string name, Sprite bkg, int w, int h) { m_width = w; m_height = h; }
 
+    public int GetWidth() => m_width;
+    public int GetHeight() => m_height;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public ItemDrop.ItemData GetItemAt(int x, int y) => m_inventory.FirstOrDefault(i => i.m_gridPos.x == x && i.m_gridPos.y == y);
     public int CountItems(string name) => m_inventory.Where(i => i.m_shared.m_name == name).Sum(i => i.m_stack);
