@@ -38,13 +38,15 @@ namespace Tests {
             Assert.Contains("Resolved 1 alternative recipes", log.ToString());
             Assert.True(Plugin.Protected(output.m_itemData));
 
+            var settings = (Dictionary<string, ConfigEntry<bool>>)typeof(Plugin).GetField("settings", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(plugin);
+            settings["Pork curing"].Value = false;
+            Assert.Contains("[Warning:Cooking Compatibility] Recipe setting changed: restart the server/game to apply. Active recipes remain fixed for this session.", log.ToString());
+            Assert.Contains(clone, ObjectDB.instance.m_recipes);
+
             UnityEngine.Object.Destroy(ZNetScene.instance.gameObject);
             Assert.DoesNotContain(clone, ObjectDB.instance.m_recipes);
             Assert.False(clone);
             Assert.False(Plugin.Protected(output.m_itemData));
-
-            var settings = (Dictionary<string, ConfigEntry<bool>>)typeof(Plugin).GetField("settings", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(plugin);
-            settings["Pork curing"].Value = false;
             Assert.NotEqual(active, ServerScene(table.gameObject));
             Assert.Contains("pork: disabled", log.ToString());
             Assert.DoesNotContain(ObjectDB.instance.m_recipes, r => r.name == "Recipe_Solrerix_Cooking_pork");

@@ -42,7 +42,7 @@ public class ItemDrop : MonoBehaviour {
 public class Piece : MonoBehaviour {
     public class Requirement {
         public ItemDrop m_resItem;
-        public int m_amount = 1, m_amountPerLevel = 1;
+        public int m_amount = 1;
         public bool m_recover = true;
     }
 }

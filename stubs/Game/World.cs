@@ -5,7 +5,7 @@ using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class MessageHud : MonoBehaviour {
-    public enum MessageType { TopLeft = 1, Center = 2 }
+    public enum MessageType { Center = 2 }
 }
 
 public class InventoryGui : MonoBehaviour { }

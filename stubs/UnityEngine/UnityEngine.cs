@@ -24,7 +24,6 @@ namespace UnityEngine {
         public static bool operator !=(Object a, Object b) => !(a == b);
         public override bool Equals(object other) => other is Object unity ? this == unity : other == null && !this;
         public override int GetHashCode() => base.GetHashCode();
-        public override string ToString() => name;
 
         public static T Instantiate<T>(T original) where T : Object {
             var copy = (T)original.Copy();
@@ -84,7 +83,6 @@ namespace UnityEngine {
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
         public override string name { get => gameObject.name; set => gameObject.name = value; }
-        public T GetComponent<T>() where T : class => gameObject.GetComponent<T>();
     }
 
     public class Transform : Component {
