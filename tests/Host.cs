@@ -42,10 +42,9 @@ namespace Tests {
             Item("Wood");
         }
 
-        protected ItemDrop Item(string name, float food = 0f) {
+        protected ItemDrop Item(string name) {
             var item = Make(name).AddComponent<ItemDrop>();
             item.m_itemData.m_shared.m_name = "$" + name;
-            item.m_itemData.m_shared.m_food = food;
             item.m_itemData.m_dropPrefab = item.gameObject;
             ObjectDB.instance.m_items.Add(item.gameObject);
             return item;
@@ -74,15 +73,12 @@ namespace Tests {
             return port;
         }
 
-        protected static void Frames(int count) {
-            for (int i = 0; i < count; i++) { MonoBehaviour.RunFrame(); System.Threading.Thread.Sleep(2); }
-        }
-
         protected static void Until(Func<bool> done) {
             var clock = Stopwatch.StartNew();
             while (!done()) {
                 Assert.True(clock.Elapsed.TotalSeconds < 20, "timed out");
-                Frames(1);
+                MonoBehaviour.RunFrame();
+                System.Threading.Thread.Sleep(2);
             }
         }
 
