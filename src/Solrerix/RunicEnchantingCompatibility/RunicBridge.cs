@@ -444,8 +444,8 @@ internal sealed class RunicBridge
                 if (stagingEndpoints.TryGetValue(line, out TransferEndpoint staging))
                 {
                     OneMove(source, staging, line.Item, line.Quantity, null);
-                    // Retaken after filling staging, because that move never touches the player's
-                    // inventory.
+                    // Retaken after filling staging, because that move rewrites the backpack item's
+                    // saved contents in the player's inventory; only the moves below are checked.
                     before = (Inventory)Call(shadow, snapshot.Invoke(new object[] { carried.Shadow }));
                     // Copied to an array because each move removes items from the staging shadow
                     // while it is being walked.
