@@ -15,7 +15,7 @@ internal static class RecyclerAdapter {
   internal static void Install(Assembly assembly) {
     // All patches share this id so a failure partway through can remove every patch already
     // applied before rethrowing.
-    var backup = new Harmony("solrerix.CookingCompatibility.Recycler");
+    var harmony = new Harmony("solrerix.CookingCompatibility.Recycler");
 
     try {
       var context = assembly.GetType("Recycle_N_Reclaim.GamePatches.Recycling.RecyclingAnalysisContext", true);
@@ -40,12 +40,12 @@ internal static class RecyclerAdapter {
       }
       // Priority.First lets the protected-item check run before other prefixes on the same
       // methods.
-      backup.Patch(analyze, new HarmonyMethod(typeof(RecyclerAdapter), nameof(Analyze)) { priority = Priority.First });
-      backup.Patch(commit, new HarmonyMethod(typeof(RecyclerAdapter), nameof(Commit)) { priority = Priority.First });
+      harmony.Patch(analyze, new HarmonyMethod(typeof(RecyclerAdapter), nameof(Analyze)) { priority = Priority.First });
+      harmony.Patch(commit, new HarmonyMethod(typeof(RecyclerAdapter), nameof(Commit)) { priority = Priority.First });
       // The refund is blocked inside the method rather than by skipping it, so unprotected items
       // still take the recycler's own path.
-      backup.Patch(refund, transpiler: new HarmonyMethod(typeof(RecyclerAdapter), nameof(NoFoodRefund)));
-    } catch { backup.UnpatchSelf(); throw; }
+      harmony.Patch(refund, transpiler: new HarmonyMethod(typeof(RecyclerAdapter), nameof(NoFoodRefund)));
+    } catch { harmony.UnpatchSelf(); throw; }
   }
 
   private static bool Protected(object context) => context != null && Plugin.Protected((ItemDrop.ItemData)item.GetValue(context));

@@ -203,9 +203,9 @@ internal sealed class RunicBridge
         using var lease = (IDisposable)gate[2];
         // The lease must belong to the player doing the pull.
         if ((Player)gate[1] != player) return false;
-        var chests = new List<Source>();
+        var sources = new List<Source>();
         BackpackAccess.Endpoint bag = backpack?.Current(player);
-        if (bag != null) chests.Add(new Source { Bag = bag, Inventory = bag.Inventory, Items = Usable(bag.Inventory) });
+        if (bag != null) sources.Add(new Source { Bag = bag, Inventory = bag.Inventory, Items = Usable(bag.Inventory) });
         foreach (Container chest in Nearby(player, true))
         {
             Inventory inventory = Acquire(chest);
@@ -213,7 +213,7 @@ internal sealed class RunicBridge
             // skipped.
             if (inventory == null || ReferenceEquals(inventory, player.GetInventory())
                 || inventory.GetAllItems().Count > 1024) continue;
-            chests.Add(new Source { Chest = chest, Inventory = inventory, Items = Usable(inventory) });
+            sources.Add(new Source { Chest = chest, Inventory = inventory, Items = Usable(inventory) });
         }
         var plan = new List<Line>();
         foreach (Cost cost in missing)
@@ -221,7 +221,7 @@ internal sealed class RunicBridge
             int remaining = cost.Amount;
             // The bag is searched first because it was added first, then chests in query order.
             // Within each source, items follow the row-then-column order from Usable.
-            foreach (Source source in chests)
+            foreach (Source source in sources)
                 foreach (ItemDrop.ItemData item in source.Items)
                 {
                     if (remaining <= 0) break;
