@@ -39,8 +39,8 @@ namespace CookingCompatibility {
                 if (reason != null) Report.Add(rule.Id + ": " + reason);
             }
             if (enabled.Contains("Hare grilling")
-                && supported.Contains("blacks7ar.CookingAdditions")
-                && supported.Contains("blacks7ar.OdinsHares")) {
+                && supported.Contains(Rules.Cooking)
+                && supported.Contains(Rules.Hares)) {
                 hareFrom = Item("BOH_RawHare_Meat");
                 hareTo = Item("BOH_CookedHare_Meat");
                 GameObject griller = scene.GetPrefab("BCA_Griller");

@@ -26,7 +26,7 @@ internal static class DryingAdapter
     {
         // Without an argument list the name must match exactly one declared method. Overloads or
         // no match make Single throw.
-        return args == null ? t.GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly).Single(m => m.Name == n) : t.GetMethod(n, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, args, null);
+        return args == null ? t.GetMethods(All | BindingFlags.DeclaredOnly).Single(m => m.Name == n) : t.GetMethod(n, All | BindingFlags.DeclaredOnly, null, args, null);
     }
     internal static void Bind(Assembly cooking)
     {
@@ -46,7 +46,7 @@ internal static class DryingAdapter
     {
         Bind(cooking);
         materials = bridge;
-        var harmony = new Harmony("solrerix.CookingCompatibility.Drying");
+        var harmony = new Harmony(Plugin.Id + ".Drying");
         try
         {
             harmony.Patch(raining, postfix: new HarmonyMethod(typeof(DryingAdapter), nameof(Weather)));

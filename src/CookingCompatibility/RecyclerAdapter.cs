@@ -15,7 +15,7 @@ internal static class RecyclerAdapter {
   internal static void Install(Assembly assembly) {
     // All patches share this id so a failure partway through can remove every patch already
     // applied before rethrowing.
-    var harmony = new Harmony("solrerix.CookingCompatibility.Recycler");
+    var harmony = new Harmony(Plugin.Id + ".Recycler");
 
     try {
       var context = assembly.GetType("Recycle_N_Reclaim.GamePatches.Recycling.RecyclingAnalysisContext", true);
