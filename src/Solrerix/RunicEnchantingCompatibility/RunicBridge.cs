@@ -54,35 +54,34 @@ internal sealed class RunicBridge
 
     internal RunicBridge(Assembly craftingAssembly, Assembly storageAssembly)
     {
-        (Assembly crafting, Assembly storage) assemblies = (craftingAssembly, storageAssembly);
-        query = Method(Runic("Integration.ContainerSpatialIndex", ref assemblies), "Query", 3);
-        eligible = Method(Runic("Integration.ContainerQueryRuntime", ref assemblies), "IsEligibleContainer", 6);
-        readPreview = Method(Runic("Integration.ValheimReflection", ref assemblies), "TryReadContainerInventory", 2);
-        previewCount = Method(Runic("Integration.PreviewMaterialCounts", ref assemblies), "Count", 1);
-        resourceId = Runic("Integration.ValheimReflection", ref assemblies)
+        query = Method(Runic("Integration.ContainerSpatialIndex", craftingAssembly), "Query", 3);
+        eligible = Method(Runic("Integration.ContainerQueryRuntime", craftingAssembly), "IsEligibleContainer", 6);
+        readPreview = Method(Runic("Integration.ValheimReflection", craftingAssembly), "TryReadContainerInventory", 2);
+        previewCount = Method(Runic("Integration.PreviewMaterialCounts", craftingAssembly), "Count", 1);
+        resourceId = Runic("Integration.ValheimReflection", craftingAssembly)
             .GetMethod("ResourceId", All, null, new[] { typeof(ItemDrop.ItemData) }, null)
             ?? throw new MissingMethodException("Material identity method unavailable.");
-        range = Property(Runic("Configuration", ref assemblies), "SafeRangeCap");
-        candidates = Property(Runic("Configuration", ref assemblies), "SafeMaximumCandidates");
-        returned = Property(Runic("Configuration", ref assemblies), "SafeMaximumReturned");
-        initialized = Property(Runic("Integration.CraftingRuntime", ref assemblies), "IsInitialized");
-        enabled = Property(Runic("Configuration", ref assemblies), "Enabled");
-        crafting = Property(Runic("Configuration", ref assemblies), "CraftFromContainers");
-        wardAccess = Property(Runic("Configuration", ref assemblies), "RequireWardAccess");
-        storageEnabled = Property(Storage("PluginConfig", ref assemblies), "Enabled");
-        begin = Method(Storage("Runtime.StorageActions", ref assemblies), "TryBeginMutation", 4);
-        acquire = Method(Storage("Runtime.StorageContainerAuthority", ref assemblies), "TryGetSynchronizedServerInventory", 2);
-        move = Method(Storage("Runtime.ValheimContainerService", ref assemblies), "MoveUpTo", 9);
-        restore = Method(Storage("Runtime.ValheimContainerService", ref assemblies), "RestoreInventory", 4);
-        isBlocked = Method(assemblies.storage.GetType("RunicAutomation.MutationGate", true), "IsBlocked", 1);
-        block = Method(assemblies.storage.GetType("RunicAutomation.MutationGate", true), "Block", 1);
-        captureAuthority = Method(Storage("Runtime.StorageContainerAuthority", ref assemblies), "CaptureAuthority", 1);
-        sameItem = Method(Storage("Runtime.ValheimContainerService", ref assemblies), "CanMergeExact", 2);
-        save = Method(Storage("Runtime.ValheimContainerService", ref assemblies), "SaveInventory", 1);
+        range = Property(Runic("Configuration", craftingAssembly), "SafeRangeCap");
+        candidates = Property(Runic("Configuration", craftingAssembly), "SafeMaximumCandidates");
+        returned = Property(Runic("Configuration", craftingAssembly), "SafeMaximumReturned");
+        initialized = Property(Runic("Integration.CraftingRuntime", craftingAssembly), "IsInitialized");
+        enabled = Property(Runic("Configuration", craftingAssembly), "Enabled");
+        crafting = Property(Runic("Configuration", craftingAssembly), "CraftFromContainers");
+        wardAccess = Property(Runic("Configuration", craftingAssembly), "RequireWardAccess");
+        storageEnabled = Property(Storage("PluginConfig", storageAssembly), "Enabled");
+        begin = Method(Storage("Runtime.StorageActions", storageAssembly), "TryBeginMutation", 4);
+        acquire = Method(Storage("Runtime.StorageContainerAuthority", storageAssembly), "TryGetSynchronizedServerInventory", 2);
+        move = Method(Storage("Runtime.ValheimContainerService", storageAssembly), "MoveUpTo", 9);
+        restore = Method(Storage("Runtime.ValheimContainerService", storageAssembly), "RestoreInventory", 4);
+        isBlocked = Method(storageAssembly.GetType("RunicAutomation.MutationGate", true), "IsBlocked", 1);
+        block = Method(storageAssembly.GetType("RunicAutomation.MutationGate", true), "Block", 1);
+        captureAuthority = Method(Storage("Runtime.StorageContainerAuthority", storageAssembly), "CaptureAuthority", 1);
+        sameItem = Method(Storage("Runtime.ValheimContainerService", storageAssembly), "CanMergeExact", 2);
+        save = Method(Storage("Runtime.ValheimContainerService", storageAssembly), "SaveInventory", 1);
         // The generic capture is closed over ItemData once, so each call passes a plain item list.
-        protect = Method(Storage("Engine.StorageItemProtection", ref assemblies), "TryCapture", 4).MakeGenericMethod(typeof(ItemDrop.ItemData));
-        stateAt = Method(Storage("Engine.StorageProtectionSnapshot", ref assemblies), "StateAt", 1);
-        snapshot = Storage("Runtime.StorageInventorySnapshot", ref assemblies).GetConstructor(All, null, new[] { typeof(Inventory) }, null) ?? throw new MissingMethodException("Exact inventory snapshot unavailable.");
+        protect = Method(Storage("Engine.StorageItemProtection", storageAssembly), "TryCapture", 4).MakeGenericMethod(typeof(ItemDrop.ItemData));
+        stateAt = Method(Storage("Engine.StorageProtectionSnapshot", storageAssembly), "StateAt", 1);
+        snapshot = Storage("Runtime.StorageInventorySnapshot", storageAssembly).GetConstructor(All, null, new[] { typeof(Inventory) }, null) ?? throw new MissingMethodException("Exact inventory snapshot unavailable.");
         shadow = Method(snapshot.DeclaringType, "CreateShadow", 0);
     }
     /// <summary>
@@ -144,7 +143,7 @@ internal sealed class RunicBridge
             var arguments = new object[] { chest, null };
             if (!(bool)Call(readPreview, null, arguments)) continue;
             foreach (Cost cost in costs)
-                result[cost.Name] = (int)Math.Min((long)cost.Amount,
+                result[cost.Name] = (int)Math.Min(cost.Amount,
                     (long)result[cost.Name] + Math.Max(0, (int)Call(previewCount, arguments[1], cost.Resource)));
         }
         return result;
@@ -511,8 +510,8 @@ internal sealed class RunicBridge
     }
 
 
-    private static Type Runic(string suffix, ref (Assembly crafting, Assembly storage) assemblies)
-        => assemblies.crafting.GetType("RunicCrafting." + suffix, true);
-    private static Type Storage(string suffix, ref (Assembly crafting, Assembly storage) assemblies)
-        => assemblies.storage.GetType("RunicStorage." + suffix, true);
+    private static Type Runic(string suffix, Assembly crafting)
+        => crafting.GetType("RunicCrafting." + suffix, true);
+    private static Type Storage(string suffix, Assembly storage)
+        => storage.GetType("RunicStorage." + suffix, true);
 }
