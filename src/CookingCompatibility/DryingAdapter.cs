@@ -75,8 +75,6 @@ internal static class DryingAdapter
             // something it accepts.
             if (view == null || !view.IsValid() || !materials.AllowsTable(instance.transform.position) || Vector3.Distance(player.transform.position, instance.transform.position) > range || (bool)done.Invoke(__instance, null) || (int)free.Invoke(__instance, null) < 0 || (bool)raining.Invoke(null, null) || find.Invoke(__instance, new object[] { player.GetInventory() }) != null) return true;
             List<Cost> shortage = new List<Cost>();
-            Cost next;
-            string reason;
             foreach (object conversion in (System.Collections.IEnumerable)conversions.GetValue(__instance))
             {
                 // Once 128 distinct resources have been collected, iteration stops with an error
@@ -91,11 +89,11 @@ internal static class DryingAdapter
             // Preview is keyed by display name, so the lookup uses Name while duplicates were
             // removed by Resource id. Only the first listed conversion with a count above zero is
             // pulled, as a single unit.
-            next = shortage.FirstOrDefault(c => available.TryGetValue(c.Name, out int count) && count > 0);
+            Cost next = shortage.FirstOrDefault(c => available.TryGetValue(c.Name, out int count) && count > 0);
             if (next == null) return true;
             // A successful pull returns true so the original OnInteract runs next and can find the
             // newly pulled item in the player's inventory.
-            if (materials.Pull(player, new List<Cost> { next }, out reason)) return true;
+            if (materials.Pull(player, new List<Cost> { next }, out string reason)) return true;
             player.Message(MessageHud.MessageType.Center, reason, 0, null);
             // Returning false with a false result skips the original interaction, so a failed pull
             // does not also report that nothing can be dried.

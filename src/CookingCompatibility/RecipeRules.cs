@@ -50,7 +50,7 @@ internal static class Rules {
     // Cod, Tuna and Marlin each give a separate curing rule with ids "cod", "tuna" and "marlin",
     // all producing the same salted fish.
     foreach (var species in new[] { "Cod", "Tuna", "Marlin" }) {
-      rules.Add(new($"{species.ToLowerInvariant()}", "Ocean fish curing", Ocean, "BCA_Undryed_Fish", "FishRaw", $"Meat_{species}_RtD", "piece_preptable", "BCA_Salted_Fish"));
+      rules.Add(new(species.ToLowerInvariant(), "Ocean fish curing", Ocean, "BCA_Undryed_Fish", "FishRaw", $"Meat_{species}_RtD", "piece_preptable", "BCA_Salted_Fish"));
     }
 
     // The tomato rules run both ways: these meals accept the other add-on's tomato, and the next

@@ -13,7 +13,7 @@ internal sealed class PlayerSlotPolicy {
   internal PlayerSlotPolicy(Assembly assembly) {
     // The slot layout is trusted only for the exact reviewed ExtraSlots binary.
     using (var file = File.OpenRead(assembly.Location)) using (var sha = SHA256.Create()) if (BitConverter.ToString(sha.ComputeHash(file)).Replace("-", "") != Hash) throw new NotSupportedException("Unreviewed ExtraSlots inventory layout.");
-    slot = assembly.GetType("ExtraSlots.Slots", true).GetMethod("GetSlotInGrid", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic, null, new[] { typeof(Vector2i) }, null) ?? throw new MissingMethodException("ExtraSlots grid contract changed.");
+    slot = assembly.GetType("ExtraSlots.Slots", true).GetMethod("GetSlotInGrid", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic, null, new[] { typeof(Vector2i) }, null) ?? throw new MissingMethodException("ExtraSlots grid contract changed.");
   }
   /// <summary>
   /// A grid cell counts as ordinary when the slot lookup returns null for it, meaning it is not one
